@@ -1,0 +1,7 @@
+namespace DorroVel.utils
+{
+    public class Communication
+    {
+        public string PortName { get; set; }
+    }
+}
