@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+
+namespace DorroVel.Tests
+{
+    //
+    // Runs the built CLI as a child process in a fresh folder
+    //
+    internal static class Cli
+    {
+        public static readonly string RepoDir = FindRepoDir();
+
+        private static string FindRepoDir()
+        {
+            string dir = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "brinenex-pic24-cli.slnx")))
+                dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+
+        //
+        // A new temp folder, its path in lower case (DoFlash lowercases hex paths)
+        //
+        public static string NewFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "brinenex-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        public static Process Start(string folder, IDictionary<string, string> env, params string[] args)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("dotnet");
+            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "brinenex-pic24-cli.dll"));
+            foreach (string arg in args)
+                psi.ArgumentList.Add(arg);
+            psi.WorkingDirectory = folder;
+            psi.UseShellExecute = false;
+            psi.RedirectStandardInput = true;
+            psi.RedirectStandardOutput = true;
+            psi.RedirectStandardError = true;
+            if (env != null)
+                foreach (KeyValuePair<string, string> pair in env)
+                    psi.Environment[pair.Key] = pair.Value;
+            return Process.Start(psi);
+        }
+
+        //
+        // Run to the end and return stdout followed by stderr
+        //
+        public static string Run(string folder, IDictionary<string, string> env, params string[] args)
+        {
+            using (Process proc = Start(folder, env, args))
+            {
+                proc.StandardInput.Close();
+                var stdout = proc.StandardOutput.ReadToEndAsync();
+                var stderr = proc.StandardError.ReadToEndAsync();
+                if (!proc.WaitForExit(120000))
+                    proc.Kill(true);
+                return stdout.Result + stderr.Result;
+            }
+        }
+
+        public static string Run(string folder, params string[] args)
+        {
+            return Run(folder, null, args);
+        }
+    }
+}
