@@ -30,6 +30,23 @@ namespace DorroVel.Tests
             return dir;
         }
 
+        //
+        // A copy of tests/data/firmware, its config.cfg pointed at the XC16 stand-in
+        //
+        public static string NewFirmwareFolder()
+        {
+            string folder = NewFolder();
+            string source = Path.Combine(RepoDir, "tests", "data", "firmware");
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(folder, Path.GetRelativePath(source, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            File.AppendAllText(Path.Combine(folder, "config.cfg"), "XC16_DIR = " + Path.Combine(RepoDir, "stubs", "xc16") + "\n");
+            return folder;
+        }
+
         public static Process Start(string folder, IDictionary<string, string> env, params string[] args)
         {
             ProcessStartInfo psi = new ProcessStartInfo("dotnet");

@@ -1,0 +1,11 @@
+#include "led.h"
+
+int main(void)
+{
+    LedInit();
+    while (1)
+    {
+        LedToggle();
+    }
+    return 0;
+}
