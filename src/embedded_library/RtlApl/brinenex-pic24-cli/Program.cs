@@ -1784,6 +1784,8 @@ HEX_FILE  = ./output/firmware.hex
                 BrinenexBootloader.OnError += (ss, ee) => { BrinenexPrint.PrintError("Error: " + ee); };
                 BrinenexBootloader.OnFlashing += (ss, ee) => { BrinenexPrint.PrintNormal("\rProgramming flash memory: ", 0); BrinenexPrint.PrintWarning(ee.Message + " %\r\n", 0); };
                 BrinenexBootloader.OnCompleted += (ss, ee) => { BrinenexPrint.PrintSuccess("Firmware has been updated [OK, " + ee + "]"); BrinenexPrint.PrintSuccess("The mocrocontroller is now running..."); };
+                BoardUtils.OnProgressHandler += (ss, ee) => { BrinenexPrint.PrintNormal(ee.Message, 0); };
+                BoardUtils.OnErrorHandler += (ss, ee) => { BrinenexPrint.PrintError(ee.Message, 0); };
 
                 //
                 // Detect the MCU board
