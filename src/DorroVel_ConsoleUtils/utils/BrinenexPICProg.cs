@@ -8,12 +8,12 @@ namespace DorroVel.utils
     //
     public class BrinenexPICProg
     {
-        private const byte COMMAND_NACK = 0x00;
-        private const byte COMMAND_ACK = 0x01;
-        private const byte COMMAND_WRITE_PM = 0x03;
-        private const byte COMMAND_WRITE_EE = 0x05;
-        private const byte COMMAND_WRITE_CM = 0x07;
-        private const byte COMMAND_READ_ID = 0x09;
+        private const byte CommandNack = 0x00;
+        private const byte CommandAck = 0x01;
+        private const byte CommandWritePM = 0x03;
+        private const byte CommandWriteEE = 0x05;
+        private const byte CommandWriteCM = 0x07;
+        private const byte CommandReadID = 0x09;
 
         public enum eFamily
         {
@@ -39,7 +39,7 @@ namespace DorroVel.utils
             try
             {
                 byte[] id = new byte[8];
-                port.Write(new byte[] { COMMAND_READ_ID }, 0, 1);
+                port.Write(new byte[] { CommandReadID }, 0, 1);
                 for (int i = 0; i < id.Length; i++)
                     id[i] = (byte)port.ReadByte();
 
@@ -124,19 +124,19 @@ namespace DorroVel.utils
                 if (empty)
                     return;
 
-                byte command = COMMAND_WRITE_PM;
+                byte command = CommandWritePM;
                 if (type == eType.EEprom)
-                    command = COMMAND_WRITE_EE;
+                    command = CommandWriteEE;
                 else if (type == eType.Config)
-                    command = COMMAND_WRITE_CM;
+                    command = CommandWriteCM;
 
                 byte[] header = { command, (byte)startAddress, (byte)(startAddress >> 8), (byte)(startAddress >> 16) };
                 port.Write(header, 0, header.Length);
                 port.Write(buffer, 0, buffer.Length);
 
                 int answer = port.ReadByte();
-                if (answer != COMMAND_ACK)
-                    throw new Exception((answer == COMMAND_NACK ? "NACK" : "No ACK") + " for the row at 0x" + startAddress.ToString("x6"));
+                if (answer != CommandAck)
+                    throw new Exception((answer == CommandNack ? "NACK" : "No ACK") + " for the row at 0x" + startAddress.ToString("x6"));
             }
         }
     }
