@@ -75,6 +75,12 @@ namespace DorroVel.Tests
 
             Assert.Contains("Deleted 1 file, and 1 directory.", output);
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(folder, "out", "objects")));
+
+            File.WriteAllText(Path.Combine(folder, "app.cfg"), "MCU_PART = 24FJ48GA002\n");
+            output = Cli.Run(folder, "-clean", "app");
+
+            Assert.Contains("Error: The OUT_DIR is not defined in", output);
+            Assert.True(File.Exists(Path.Combine(folder, "app.cfg")));
         }
 
         [Fact]

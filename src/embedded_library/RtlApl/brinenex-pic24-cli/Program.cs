@@ -1451,6 +1451,11 @@ HEX_FILE  = ./output/firmware.hex
             {
                 // Get the OUT_DIR
                 string outDir = GetConfigParam(configFile, "OUT_DIR")[0];
+                if (outDir == "")
+                {
+                    BrinenexPrint.PrintError("Error: The OUT_DIR is not defined in " + quote(configFile));
+                    return false;
+                }
                 string deletedDir = outDir;
 
                 int fileCount = 0;
