@@ -242,7 +242,7 @@ namespace DorroVel.utils
             try
             {
                 readSize = 0;
-                for (; readSize < ((bufferSize * 3) - 500); ++readSize)
+                for (; readSize < (bufferSize * 3); ++readSize)
                 {
                     readBuf[readSize] = (byte)Port.ReadByte();
                 }
