@@ -159,7 +159,11 @@ namespace DorroVel.Tests
                     proc.StandardInput.Flush();
                     for (int i = 0; i < 100 && !Output().Contains("hello board"); i++)
                         Thread.Sleep(100);
+                    proc.StandardInput.Close();
+                    bool exited = proc.WaitForExit(5000);
                     proc.Kill(true);
+
+                    Assert.True(exited, "the monitor goes on after the end of its input");
                 }
 
                 Assert.Contains("Terminal is connected to MCU @ " + board.Port, Output());

@@ -2085,6 +2085,11 @@ HEX_FILE  = ./output/firmware.hex
                 try
                 {
                     int key = Console.Read();
+                    if (key == -1)
+                    {
+                        // No more input
+                        break;
+                    }
                     char[] cc = { (char)key };
                     port.Write(cc, 0, 1);
                 }
