@@ -81,6 +81,12 @@ namespace DorroVel.Tests
 
             Assert.Contains("Error: The OUT_DIR is not defined in", output);
             Assert.True(File.Exists(Path.Combine(folder, "app.cfg")));
+
+            File.WriteAllText(Path.Combine(folder, "app.cfg"), "OUT_DIR = ./out/objects\nSRC_FILE ./main.c\n");
+            File.WriteAllText(Path.Combine(folder, "out", "objects", "main.o"), "");
+            output = Cli.Run(folder, "-clean", "app");
+
+            Assert.Contains("Deleted 1 file, and 0 directory.", output);
         }
 
         [Fact]

@@ -53,6 +53,9 @@ namespace DorroVel
                 // Ignore empty lines
                 if ((tmpLine.IndexOf("//") == 0) || (tmpLine.IndexOf("#") == 0) || (tmpLine == "")) continue;
 
+                // Ignore lines with no param
+                if (tmpLine.IndexOf("=") < 0) continue;
+
                 // Get the param afte '='
                 string paramStr = tmpLine.Substring(tmpLine.IndexOf("=") + 1).Trim();
 
