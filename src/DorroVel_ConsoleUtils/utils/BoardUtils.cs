@@ -17,8 +17,8 @@ namespace DorroVel.utils
             public string Message { get; set; }
         }
 
-        public static event EventHandler<BoardUtils.ProgressEventArgs> OnProgressHandler;
-        public static event EventHandler<BoardUtils.ProgressEventArgs> OnErrorHandler;
+        public static event EventHandler<ProgressEventArgs> OnProgressHandler;
+        public static event EventHandler<ProgressEventArgs> OnErrorHandler;
 
         private static void OnProgress(string message)
         {
@@ -42,7 +42,6 @@ namespace DorroVel.utils
                 Communication board = XmlSaveLoad.LoadXml<Communication>(xmlPath);
                 if (board != null)
                 {
-                    serialPortName = board.PortName;
                     OnProgress("Last communication port is " + board.PortName + "\r\n");
                     serialPortName = board.PortName;
                     detectPortList.Add(serialPortName);
@@ -53,7 +52,7 @@ namespace DorroVel.utils
                 string[] portNames = SerialPort.GetPortNames();
                 if (portNames.Length == 0)
                 {
-                    System.Console.WriteLine("***No Port is detected.\nPlease connecte the board to USB port.***");
+                    Console.WriteLine("***No Port is detected.\nPlease connecte the board to USB port.***");
                     OnError("No Port is detected.\nPlease connecte the board to USB port.\r\n");
                     return serialPortName;
                 }
@@ -74,21 +73,20 @@ namespace DorroVel.utils
                         Thread.Sleep(10);
                         Port.RtsEnable = true;
                         Port.ReadExisting();
-                        System.Threading.Thread.Sleep(50);
+                        Thread.Sleep(50);
                         Port.RtsEnable = false;
                         Thread.Sleep(150);
                         string result = Port.ReadExisting();
                         if (result.Contains(HandshakeSequence0) || result.Contains(HandshakeSequence1))
                         {
                             Console.WriteLine("HandShake Passed");
-                            string portNameTmp = tmpPortName;
                             OnProgress("The MCU is connected to the " + serialPortName + "\r\n");
 
-                            if (portNameTmp != board.PortName)
+                            if (tmpPortName != board.PortName)
                             {
                                 Communication newBoard = new Communication()
                                 {
-                                    PortName = portNameTmp
+                                    PortName = tmpPortName
                                 };
                                 XmlSaveLoad.SaveXml<Communication>(newBoard, xmlPath);
                             }
