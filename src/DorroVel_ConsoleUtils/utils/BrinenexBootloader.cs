@@ -79,7 +79,7 @@ namespace DorroVel.utils
         {
             try
             {
-                string[] allLines = System.IO.File.ReadAllLines(hexPath);
+                string[] allLines = File.ReadAllLines(hexPath);
                 int lineNum = 0;
                 foreach (string readLine in allLines)
                 {
@@ -111,7 +111,7 @@ namespace DorroVel.utils
             StreamReader sr;
             try
             {
-                sr = new System.IO.StreamReader(hexPath);
+                sr = new StreamReader(hexPath);
             }
             catch (Exception ex)
             {
@@ -154,12 +154,12 @@ namespace DorroVel.utils
 
                 for (int i = 0; i < 128; i++)
                 {
-                    memMap[i + 1536] = new BrinenexPICProg.memRow(BrinenexPICProg.memRow.eType.EEprom, 8384512, i, BrinenexPICProg.eFamily.dsPIC33F);
+                    memMap[i + 1536] = new BrinenexPICProg.memRow(BrinenexPICProg.memRow.eType.EEprom, 0x7FF000, i, BrinenexPICProg.eFamily.dsPIC33F);
                 }
 
                 for (int i = 0; i < 8; i++)
                 {
-                    memMap[i + 1536 + 128] = new BrinenexPICProg.memRow(BrinenexPICProg.memRow.eType.Config, 16252928, i, BrinenexPICProg.eFamily.dsPIC33F);
+                    memMap[i + 1536 + 128] = new BrinenexPICProg.memRow(BrinenexPICProg.memRow.eType.Config, 0xF80000, i, BrinenexPICProg.eFamily.dsPIC33F);
                 }
 
                 while (sr.EndOfStream == false)
