@@ -59,9 +59,6 @@ namespace DorroVel
                 // Get the param afte '='
                 string paramStr = tmpLine.Substring(tmpLine.IndexOf("=") + 1).Trim();
 
-                // Check the param extension
-                string paramExt = Path.GetExtension(paramStr).ToLower().Trim();
-
                 // Find and get the param string in the line started with the token
                 if (tmpLine.Substring(0, tmpLine.IndexOf("=")).Trim() == token.Trim())
                 {
