@@ -2181,8 +2181,8 @@ HEX_FILE  = ./output/firmware.hex
                     }
                 }
 
-                double RamPercentages = ((((double)MemValuesList[1]) / ((double)MemValuesList[0])) * 100.0);
-                double RomPercentages = ((((double)MemValuesList[4]) / ((double)MemValuesList[3])) * 100.0);
+                double RamPercentages = (double)MemValuesList[1] / MemValuesList[0] * 100.0;
+                double RomPercentages = (double)MemValuesList[4] / MemValuesList[3] * 100.0;
 
                 //
                 // Display the information
