@@ -273,7 +273,6 @@ namespace DorroVel.utils
             for (int i = 0; i < 1672; i++)
                 if (!memMap[i].IsEmpty())
                     lastFlashRow++;
-            bool flashCompleted = false;
             //flashing target
             int rowID = 0;
             float flashPersent = 0;
@@ -315,10 +314,6 @@ namespace DorroVel.utils
                     Port.Close();
                     return false;
                 }
-
-                if (flashPersent >= 100)
-                    flashCompleted = true;
-
             } while (rowID < 1672);
 
             stopWatch.Stop();
